@@ -26,6 +26,41 @@ namespace TALTALOR.PeripheralProxy.Tests
             Assert.Equal((ResponseCode.Rejected, "15000"), Answer(Read(20, "float")));
         }
 
+        [Fact]
+        public void ReadSensor_InSimulatorMode_AnswersTheParameter_AndAnAddressWithoutOneIsRejected()
+        {
+            PLCProxy proxy = Start("PLCSim.DB300.20=23.5");
+
+            Assert.Equal("23.5", Read(20, "float").Values["ReadSensor"]);
+            Assert.Equal((ResponseCode.Rejected, "15009"), Answer(Read(24, "float")));
+            Assert.Equal(CustomModuleState.Error, proxy.mModuleState);
+        }
+
+        [Fact]
+        public void ReadSensor_InRealMode_DecodesTheDataBlocks_AndAPLCWithoutDataIsRejected()
+        {
+            File.WriteAllLines("127.0.0.1.plc", new[] { "DB300.20 41 BC 00 00", "DB300.24 41 42 43 44" });
+            Start("PLC.SimMode=Real", "PLC.IPAddress=127.0.0.1");
+
+            Assert.Equal("23.5", Read(20, "float").Values["ReadSensor"]);
+            Assert.Equal("ABCD", Read(24, "string").Values["ReadSensor"]);
+            Assert.Equal((ResponseCode.Rejected, "15009"), Answer(Read(20, "int")));
+
+            File.Delete("127.0.0.1.plc");
+            Start("PLC.SimMode=Real", "PLC.IPAddress=127.0.0.1");
+            Assert.Equal((ResponseCode.Rejected, "15002"), Answer(Post("ConnectServer")));
+        }
+
+        private static PLCProxy Start(params string[] parameters)
+        {
+            Configure(parameters);
+            var proxy = new PLCProxy("PLC", new BaseLightTower(),
+                "TALTALOR.Peripheral.SIEMENS.PLC.PLCDriver,TALTALOR.Peripheral.SIEMENS",
+                "TALTALOR.Peripheral.SIEMENS.PLC.PLCDriverSim,TALTALOR.Peripheral.SIEMENS");
+            proxy.Initialize().WaitForCompletion();
+            return proxy;
+        }
+
         private static void Configure(params string[] lines)
         {
             string path = Path.Combine(Path.GetTempPath(), "PLCProxyTests.txt");
