@@ -498,11 +498,9 @@ namespace TALTALOR.PeripheralProxy
             string result = PLCDriver.ReadSensor(S7.Net.DataType.DataBlock, 300, startByteAdr, strCount, "float");
             Log.WriteIfEnabled(LogCategory.Trace, this.Name, string.Format("startByteAdr = {0}, strCount = {1}, vResultValue = {2}", startByteAdr, strCount, result));
             double ret = -1;
-            // The -1 does not survive a failed parse, because TryParse always sets its out
-            // argument. A null or unparsable result therefore comes back as 0, and the return
-            // value is ignored.
-            double.TryParse(result, out ret);
-            return ret;
+            // TryParse always sets its out argument, so a null or unparsable result is turned back
+            // into -1 here instead of coming back as 0.
+            return double.TryParse(result, out ret) ? ret : -1;
         }
 
         
