@@ -363,7 +363,11 @@ namespace TALTALOR.PeripheralProxy
                 base.SetModuleState(CustomModuleState.Initializing);
                 try
                 {
-                    this.PerformConnectServer();
+                    ICommandResult connectResult = this.PerformConnectServer();
+                    if (connectResult.Failed)
+                    {
+                        return connectResult;
+                    }
                     base.PerformInitialize();
                 }
                 catch (DeviceException ex1)

@@ -111,7 +111,10 @@ namespace TALTALOR.PeripheralProxy.Tests
             Assert.Equal((ResponseCode.Rejected, "15009"), Answer(Read(20, "int")));
 
             File.Delete("127.0.0.1.plc");
-            Start("PLC.SimMode=Real", "PLC.IPAddress=127.0.0.1");
+            Configure("PLC.SimMode=Real", "PLC.IPAddress=127.0.0.1");
+            PLCProxy unreachable = Program.CreatePLCProxy();
+            Assert.Equal("15002", unreachable.Initialize().WaitForCompletion().ErrorCode);
+            Assert.Equal(CustomModuleState.Error, unreachable.mModuleState);
             Assert.Equal((ResponseCode.Rejected, "15002"), Answer(Post("ConnectServer")));
         }
 
