@@ -118,7 +118,6 @@ namespace TALTALOR.PeripheralProxy
         {
             Log.WriteIfEnabled(LogCategory.NotificationTrace, this.Name, "ConnectServer--->>>");
             Response response = null;
-            Request request = e.Request;
             var cmd = this.ConnectServer();
             var retVal = cmd.WaitForCompletion();
             if(retVal.Failed)
@@ -137,7 +136,6 @@ namespace TALTALOR.PeripheralProxy
         {
             Log.WriteIfEnabled(LogCategory.NotificationTrace, this.Name, "DisConnectServer --->>>");
             Response response = null;
-            Request request = e.Request;
             var cmd = this.DisConnectServer();
             var retVal = cmd.WaitForCompletion();
             if(retVal.Failed)
@@ -157,7 +155,6 @@ namespace TALTALOR.PeripheralProxy
             Log.WriteIfEnabled(LogCategory.NotificationTrace, this.Name, "ReadSensor --->>>");
             Response response = null;
             Dictionary<string, string> var_list = new Dictionary<string, string>();
-            Request request = e.Request;
             try
             {
                 // Each request parameter arrives as a BiValue. The numeric DataType parameter is
@@ -374,14 +371,12 @@ namespace TALTALOR.PeripheralProxy
                 {
                     Log.WriteIfEnabled(LogCategory.Error, this.Name, "PerformInitialize Failed, Exception:{0} ---<<<", ex1.Message);
                     base.SetModuleState(CustomModuleState.Error);
-                    int code1 = ex1.mExceptionCode;
-                    return CommandResults.Failed(code1.ToString());
+                    return CommandResults.Failed(ex1.mExceptionCode.ToString());
                 }
                 catch (Exception ex)
                 {
                     Log.WriteIfEnabled(LogCategory.Error, this.Name, "PerformInitialize Failed, Exception:{0} ---<<<", ex.Message);
-                    int code = 15001;
-                    return CommandResults.Failed(code.ToString());
+                    return CommandResults.Failed(15001.ToString());
                 }
                 base.SetModuleState(CustomModuleState.Up);
             }
