@@ -466,7 +466,7 @@ namespace TALTALOR.PeripheralProxy
                 Log.WriteIfEnabled(LogCategory.NotificationTrace, 
                     this.Name, 
                     string.Format("Now temperature {0}, set Value {1}, warning window {2}, Set Warning",
-                    (double)mTemperatureOfAirShowerCtrl.Value,
+                    mTemperatureOfAirShowerCtrl.Value,
                     mSetValue,
                     mWarningWindow));
             // This call runs on every cycle while the reading stays outside the window. Nothing in
@@ -496,7 +496,7 @@ namespace TALTALOR.PeripheralProxy
             // example, covers bytes 24 to 27.
             string result = PLCDriver.ReadSensor(S7.Net.DataType.DataBlock, 300, startByteAdr, strCount, "float");
             Log.WriteIfEnabled(LogCategory.Trace, this.Name, string.Format("startByteAdr = {0}, strCount = {1}, vResultValue = {2}", startByteAdr, strCount, result));
-            double ret = -1;
+            double ret;
             // TryParse always sets its out argument, so a null or unparsable result is turned back
             // into -1 here instead of coming back as 0.
             return double.TryParse(result, out ret) ? ret : -1;
