@@ -160,7 +160,7 @@ namespace TALTALOR.PeripheralProxy.Tests
         {
             return Post("ReadSensor", new Dictionary<string, object>
             {
-                { "DataType", new BiValue(132) }, { "Db", new BiValue(300) }, { "StartByteAdr", new BiValue(startByteAdr) },
+                { "DataType", new BiValue((int)S7.Net.DataType.DataBlock) }, { "Db", new BiValue(300) }, { "StartByteAdr", new BiValue(startByteAdr) },
                 { "StrCount", new BiValue(4) }, { "datatype", new BiValue(datatype) }
             });
         }
